@@ -136,9 +136,10 @@ namespace UltrakillMglMod
                 return;
 
             // Only damage delivered while a grenade marker is registered here is credited to a
-            // shot. Other damage from the launcher earns nothing.
+            // shot. Other damage from the launcher earns nothing. The marker registers itself as it
+            // is destroyed, so the reference is checked, not Unity's null for a destroyed object.
             var g = MglGrenadeMarker.CurrentExplodingGrenade;
-            if (g == null)
+            if (ReferenceEquals(g, null))
                 return;
 
             StyleHUD style = MonoSingleton<StyleHUD>.Instance;
