@@ -52,14 +52,14 @@ public static class Level
         glow.AddComponent<Light>();
         glow.AddComponent<TrailRenderer>();
 
-        Shotgun shotgun = Weapon("Shotgun").AddComponent<Shotgun>();
+        Shotgun shotgun = Weapon<Shotgun>("Shotgun");
         shotgun.bullet = bullet;
         shotgun.explosion = explosion;
 
         GameObject rocket = GameObject.CreateAsset("Rocket");
         rocket.AddComponent<Grenade>().superExplosion = superExplosion;
-        GameObject launcher = Weapon("Rocket Launcher");
-        RocketLauncher rl = launcher.AddComponent<RocketLauncher>();
+        RocketLauncher rl = Weapon<RocketLauncher>("Rocket Launcher");
+        GameObject launcher = rl.gameObject;
         rl.variation = 2;
         rl.rocket = rocket;
         rl.shootPoint = Child(launcher, "ShootPoint", new Vector3(0f, 0f, 0.5f)).transform;
@@ -72,10 +72,7 @@ public static class Level
         launcher.AddComponent<AudioSource>();
         launcher.AddComponent<Animator>();
 
-        setter.prefabs.AddRange(new[] { Weapon("Revolver"), shotgun.gameObject, Weapon("Nailgun"), Weapon("Railcannon"), launcher });
-        setter.prefabs[0].AddComponent<Revolver>();
-        setter.prefabs[2].AddComponent<Nailgun>();
-        setter.prefabs[3].AddComponent<Railcannon>();
+        setter.prefabs.AddRange(new[] { Weapon<Revolver>("Revolver").gameObject, shotgun.gameObject, Weapon<Nailgun>("Nailgun").gameObject, Weapon<Railcannon>("Railcannon").gameObject, launcher });
         setter.ResetWeapons();
         root.SetActive(true);
     }
@@ -123,7 +120,8 @@ public static class Level
         return go;
     }
 
-    private static GameObject Weapon(string name)
+    /// <summary>A weapon prefab with its icon, position and renderer, and its weapon script.</summary>
+    private static T Weapon<T>(string name) where T : Component, new()
     {
         GameObject go = GameObject.CreateAsset(name);
         Sprite icon = Sprite.Create(new Texture2D(32, 32, TextureFormat.RGBA32, false), new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f);
@@ -131,6 +129,6 @@ public static class Level
         go.AddComponent<WeaponIcon>().weaponDescriptor = descriptor;
         go.AddComponent<WeaponPos>();
         go.AddComponent<Renderer>();
-        return go;
+        return go.AddComponent<T>();
     }
 }
