@@ -143,9 +143,10 @@ namespace UnityEngine
             List<Collider> all = Colliders();
             HashSet<(int, int)> now = new HashSet<(int, int)>();
             List<(Collider, Collider)> entered = new List<(Collider, Collider)>();
-            foreach (Rigidbody rb in all.Select(c => c.GetComponentInParent<Rigidbody>()).Where(r => r != null).Distinct().ToList())
+            foreach (IGrouping<Rigidbody, Collider> body in all.GroupBy(c => c.GetComponentInParent<Rigidbody>()).Where(g => g.Key != null).ToList())
             {
-                List<Collider> own = all.Where(c => c.GetComponentInParent<Rigidbody>() == rb).ToList();
+                Rigidbody rb = body.Key;
+                List<Collider> own = body.ToList();
                 Vector3 move = Vector3.zero;
                 if (!rb.isKinematic)
                 {
