@@ -303,6 +303,8 @@ namespace UltrakillMglMod
         private bool hasTouchedGround = false;
         private bool hasDetonated = false;
         private float lifeTimer = 0f;
+        // The materials made in Start belong to this grenade alone and are destroyed with it.
+        private readonly List<PhysicMaterial> ownMaterials = new List<PhysicMaterial>();
 
         private void OnEnable()
         {
@@ -335,6 +337,7 @@ namespace UltrakillMglMod
                 mat.frictionCombine = PhysicMaterialCombine.Minimum;
                 mat.bounceCombine = PhysicMaterialCombine.Maximum;
                 col.material = mat;
+                ownMaterials.Add(mat);
 
                 if (playerColliders != null)
                 {
@@ -462,6 +465,8 @@ namespace UltrakillMglMod
         private void OnDestroy()
         {
             ActiveRemoteGrenades.Remove(this);
+            foreach (PhysicMaterial mat in ownMaterials)
+                Object.Destroy(mat);
         }
     }
 
