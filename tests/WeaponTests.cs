@@ -23,10 +23,7 @@ public class WeaponTests : HostTest
         Assert.Equal(mgl.baseLocalPos, mgl.visualTransform.localPosition);
 
         Do("t");
-        Assert.False(MglPlugin.IsMglEquipped);
-        Assert.False(Mgl.activeSelf);
-        Assert.Equal("Shotgun", Guns.currentWeapon.name);
-        Assert.True(Guns.currentWeapon.activeSelf);
+        AssertMglLeftFor("Shotgun");
     }
 
     [Fact]
@@ -49,14 +46,20 @@ public class WeaponTests : HostTest
         Assert.Equal("Nailgun", MglPlugin.PreviousWeaponBeforeMgl.name);
     }
 
+    /// <summary>The MGL is put away and the named weapon is in hand.</summary>
+    private static void AssertMglLeftFor(string weapon)
+    {
+        Assert.False(MglPlugin.IsMglEquipped);
+        Assert.False(Mgl.activeSelf);
+        Assert.Equal(weapon, Guns.currentWeapon.name);
+        Assert.True(Guns.currentWeapon.activeSelf);
+    }
+
     [Fact]
     public void TheGamesWeaponSwitchLeavesTheMgl()
     {
         Do("t", "2");
-        Assert.False(MglPlugin.IsMglEquipped);
-        Assert.False(Mgl.activeSelf);
-        Assert.Equal("Shotgun", Guns.currentWeapon.name);
-        Assert.True(Guns.currentWeapon.activeSelf);
+        AssertMglLeftFor("Shotgun");
     }
 
     [Fact]
