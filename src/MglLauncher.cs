@@ -101,8 +101,8 @@ namespace UltrakillMglMod
                 // Recomputes the same damped endpoints the Prefix wrote. If the game's Update left
                 // target on one of them, it is mapped back to the real endpoint so that later
                 // frames compare against undamped values.
-                Vector3 modifRight = orig + ((__state.origRight - orig) * 0.35f);
-                Vector3 modifLeft = orig + ((__state.origLeft - orig) * 0.35f);
+                Vector3 modifRight = orig + ((__state.origRight - orig) * dampFactor);
+                Vector3 modifLeft = orig + ((__state.origLeft - orig) * dampFactor);
 
                 if (currentTarget == modifRight)
                     TargetField.SetValue(__instance, __state.origRight);
