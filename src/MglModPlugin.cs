@@ -413,8 +413,8 @@ namespace UltrakillMglMod
             Shotgun[] sgs = mglObj.GetComponentsInChildren<Shotgun>(true);
             foreach (var sg in sgs) UnityEngine.Object.DestroyImmediate(sg);
 
-            ShotgunHammer[] sgs2 = mglObj.GetComponentsInChildren<ShotgunHammer>(true);
-            foreach (var sg in sgs2) UnityEngine.Object.DestroyImmediate(sg);
+            ShotgunHammer[] hammers = mglObj.GetComponentsInChildren<ShotgunHammer>(true);
+            foreach (var hammer in hammers) UnityEngine.Object.DestroyImmediate(hammer);
 
             Revolver[] revs = mglObj.GetComponentsInChildren<Revolver>(true);
             foreach (var rev in revs) UnityEngine.Object.DestroyImmediate(rev);
