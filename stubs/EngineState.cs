@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's rendering, sound and UI types (UnityEngine, UnityEngine.UI): they
-// hold state only (enabled flags, materials, pitch, the played state). Nothing is drawn or heard.
+// hold state only (enabled flags, materials, the play count). Nothing is drawn or heard.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -60,11 +60,10 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture;
-        public Rect rect;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite { texture = texture };
         }
     }
 
@@ -107,29 +106,23 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        public bool isPlaying = true;
-
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => isPlaying = false;
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+        }
     }
 
     public class AudioSource : Behaviour
     {
-        public float pitch = 1f;
-        public bool isPlaying;
         public int plays;
 
-        public void Play()
-        {
-            isPlaying = true;
-            plays++;
-        }
+        public void Play() => plays++;
     }
 
     public class Animator : Behaviour
     {
-        public string state;
-
-        public void Play(string stateName, int layer, float normalizedTime) => state = stateName;
+        public void Play(string stateName, int layer, float normalizedTime)
+        {
+        }
     }
 }
 

@@ -311,7 +311,9 @@ public class DefaultReferenceManager : MonoSingleton<DefaultReferenceManager>
 
 public static class AudioSourceExtensions
 {
-    public static void SetPitch(this AudioSource source, float pitch) => source.pitch = pitch;
+    public static void SetPitch(this AudioSource source, float pitch)
+    {
+    }
 
     public static void Play(this AudioSource source, bool tracked) => source.Play();
 }
